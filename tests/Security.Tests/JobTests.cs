@@ -25,24 +25,31 @@ namespace Security.Tests
             return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        /// <summary>Clicks a button of a shown dialog and returns the message boxes it showed.</summary>
-        private static List<string> Click(Form dialog, string button)
+        /// <summary>Runs act while a timer reads and closes each form that match picks.</summary>
+        private static List<string> Closing(Func<Form, bool> match, Func<Form, string> read, Action act)
         {
-            List<string> messages = new List<string>();
+            List<string> seen = new List<string>();
             Timer timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-                if (box != null)
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+                if (form != null)
                 {
-                    messages.Add(Field<string>(box, "msgbox_text"));
-                    box.Close();
+                    seen.Add(read(form));
+                    form.Close();
                 }
             };
             timer.Start();
-            Field<Button>(dialog, button).PerformClick();
+            act();
             timer.Stop();
-            return messages;
+            return seen;
+        }
+
+        /// <summary>Clicks a button of a shown dialog and returns the message boxes it showed.</summary>
+        private static List<string> Click(Form dialog, string button)
+        {
+            return Closing(f => f.GetType().Name == "MessageBoxForm", f => Field<string>(f, "msgbox_text"),
+                () => Field<Button>(dialog, button).PerformClick());
         }
 
         private static Form1 NewForm1()
@@ -135,21 +142,11 @@ namespace Security.Tests
         {
             Form1 form1 = new Form1();
             Field<ToolStripMenuItem>(form1, "menuLanguage").PerformClick();
-            List<string> titles = new List<string>();
-            Timer timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            List<string> titles = Closing(f => f.Modal, f => f.Text, () =>
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
-                if (dialog != null)
-                {
-                    titles.Add(dialog.Text);
-                    dialog.Close();
-                }
-            };
-            timer.Start();
-            foreach (string item in new[] { "menuPort", "menuRead", "menuWrite" })
-                Field<ToolStripMenuItem>(form1, item).PerformClick();
-            timer.Stop();
+                foreach (string item in new[] { "menuPort", "menuRead", "menuWrite" })
+                    Field<ToolStripMenuItem>(form1, item).PerformClick();
+            });
             Assert.Equal(new[] { "Port Select", "Read", "Write" }, titles);
         }
 
