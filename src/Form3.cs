@@ -79,8 +79,6 @@ namespace _D200
             // 0x330 is 816 bytes read as 16-byte blocks, so 51 block requests. With the three
             // setup steps the bar advances 54 times.
             int i = 0, rxLen = 0x330, retryNum = 0x10;
-            byte[] read_end = new byte[] { 69, 0x4e, 0x44 };
-            byte[] END = new byte[] { 0x4e, 0x45, 0x58, 0x54 };
 
             Random random = new Random();
             // Next's upper bound is exclusive, so the key is 0 to 254. One key per session
@@ -145,7 +143,6 @@ namespace _D200
                             parentForm.sp_SendByte(77);
                             parentForm.sp_SendByte((byte)iKey);
                             parentForm.sp_DataReceive(16);
-                            byte[] buf = new byte[] { 68, 67, 82, 73 };
                             // Byte 14 must match modelIndex and byte 15 must be the key's
                             // complement; for example, key 0x5A expects 0xA5.
                             if ((parentForm.receiveLen != 16) || (parentForm.receivedData[14] != parentForm.modelIndex) || (parentForm.receivedData[15] != (byte)~(byte)iKey))

@@ -71,7 +71,6 @@ namespace _D200
             byte[] data = new byte[50];
             // 816 bytes are sent as 51 blocks of 16.
             int i = 0, rxLen = 0x330, retryNum = 16;
-            byte[] write_end = new byte[] { 69, 0x4e, 0x44 };
 
             Random random = new Random();
             // Next's upper bound is exclusive, so the key is 0 to 254. The same key masks the
@@ -130,7 +129,6 @@ namespace _D200
                             parentForm.sp_SendByte(77);
                             parentForm.sp_SendByte((byte)iKey);
                             parentForm.sp_DataReceive(0x10);
-                            byte[] buf = new byte[] { 68, 67, 0x52, 0x49 };
                             // For a key of 0 to 254, iKey ^ 0xff equals the byte complement; for
                             // example, 0x5A expects 0xA5. Byte 14 must equal modelIndex, and a
                             // reply that is not 16 bytes fails.
