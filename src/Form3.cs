@@ -145,7 +145,7 @@ namespace _D200
                             parentForm.sp_DataReceive(16);
                             // Byte 14 must match modelIndex and byte 15 must be the key's
                             // complement; for example, key 0x5A expects 0xA5.
-                            if ((parentForm.receiveLen != 16) || (parentForm.receivedData[14] != parentForm.modelIndex) || (parentForm.receivedData[15] != (byte)~(byte)iKey))
+                            if ((parentForm.receiveLen != 16) || (parentForm.receivedData[14] != parentForm.modelIndex) || (parentForm.receivedData[15] != (byte)~iKey))
                             {
                                 Form3.state = 0;
                                 parentForm.receiveLen = 0;
@@ -187,23 +187,17 @@ namespace _D200
                             // Each password byte is XORed with the key shifted left 1 to 6 bits
                             // and cut to a byte. For example, key 0x5A gives masks 0xB4, 0x68,
                             // 0xD0, 0xA0, 0x40, 0x80.
-                            int key = iKey << 1;
-                            parentForm.sp_SendByte((byte)(password[0] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[0] ^ (iKey << 1)));
 
-                            key = iKey << 2;
-                            parentForm.sp_SendByte((byte)(password[1] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[1] ^ (iKey << 2)));
 
-                            key = iKey << 3;
-                            parentForm.sp_SendByte((byte)(password[2] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[2] ^ (iKey << 3)));
 
-                            key = iKey << 4;
-                            parentForm.sp_SendByte((byte)(password[3] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[3] ^ (iKey << 4)));
 
-                            key = iKey << 5;
-                            parentForm.sp_SendByte((byte)(password[4] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[4] ^ (iKey << 5)));
 
-                            key = iKey << 6;
-                            parentForm.sp_SendByte((byte)(password[5] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[5] ^ (iKey << 6)));
 
                             parentForm.sp_DataReceive(1);
                             if (parentForm.sp_IsEqual(parentForm.receivedData, "A", 0, 1) && parentForm.receiveLen == 1)

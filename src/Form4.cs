@@ -172,18 +172,12 @@ namespace _D200
 
                             // The masks are the key shifted left 1 to 6 bits and cut to a byte.
                             // For example, 0x5A gives 0xB4, 0x68, 0xD0, 0xA0, 0x40, 0x80.
-                            int key = iKey << 1;
-                            parentForm.sp_SendByte((byte)(password[0] ^ (byte)key));
-                            key = iKey << 2;
-                            parentForm.sp_SendByte((byte)(password[1] ^ (byte)key));
-                            key = iKey << 3;
-                            parentForm.sp_SendByte((byte)(password[2] ^ (byte)key));
-                            key = iKey << 4;
-                            parentForm.sp_SendByte((byte)(password[3] ^ (byte)key));
-                            key = iKey << 5;
-                            parentForm.sp_SendByte((byte)(password[4] ^ (byte)key));
-                            key = iKey << 6;
-                            parentForm.sp_SendByte((byte)(password[5] ^ (byte)key));
+                            parentForm.sp_SendByte((byte)(password[0] ^ (iKey << 1)));
+                            parentForm.sp_SendByte((byte)(password[1] ^ (iKey << 2)));
+                            parentForm.sp_SendByte((byte)(password[2] ^ (iKey << 3)));
+                            parentForm.sp_SendByte((byte)(password[3] ^ (iKey << 4)));
+                            parentForm.sp_SendByte((byte)(password[4] ^ (iKey << 5)));
+                            parentForm.sp_SendByte((byte)(password[5] ^ (iKey << 6)));
 
 
                             parentForm.sp_DataReceive(1);
