@@ -78,7 +78,7 @@ namespace _D200
             byte[] data = new byte[50];
             // 0x330 is 816 bytes read as 16-byte blocks, so 51 block requests. With the three
             // setup steps the bar advances 54 times.
-            int i = 0, rxLen = 0x330, retryNum = 0x10;
+            int i = 0, rxLen = 0x330, blockSize = 0x10;
 
             Random random = new Random();
             // Next's upper bound is exclusive, so the key is 0 to 254. One key per session
@@ -238,14 +238,14 @@ namespace _D200
                             data[0] = 82;
                             data[1] = (byte)(i & 0xff);
                             data[2] = (byte)((i >> 8) & 0xff);
-                            data[3] = (byte)retryNum;
+                            data[3] = (byte)blockSize;
 
                             parentForm.sp_SendData(data, 4);
-                            parentForm.sp_DataReceive(retryNum + 5);
+                            parentForm.sp_DataReceive(blockSize + 5);
                             // The reply is a 4-byte header, 16 data bytes and a checksum: 21
                             // bytes, with the last byte compared against getCheckSum of the data
                             // from index 4.
-                            if ((parentForm.receiveLen != (retryNum + 5)) || (parentForm.receivedData[parentForm.receiveLen - 1] != parentForm.getCheckSum(parentForm.receivedData, 4, retryNum)))
+                            if ((parentForm.receiveLen != (blockSize + 5)) || (parentForm.receivedData[parentForm.receiveLen - 1] != parentForm.getCheckSum(parentForm.receivedData, 4, blockSize)))
                             {
                                 Form3.state = 0;
                                 parentForm.receiveLen = 0;
@@ -271,8 +271,8 @@ namespace _D200
                             this.progressBar1.Value += this.progressBar1.Step;
                             // The 16 data bytes go to programData at i, the address just
                             // requested.
-                            parentForm.sp_DataAppend(parentForm.programData, i, parentForm.receivedData, 4, retryNum);
-                            i += retryNum;
+                            parentForm.sp_DataAppend(parentForm.programData, i, parentForm.receivedData, 4, blockSize);
+                            i += blockSize;
                             // The range from addrPassword up to addrSpecialCode is never read. The
                             // jump needs exact equality, so addrPassword must be a multiple of 16.
                             if (i == parentForm.addrPassword)
@@ -280,7 +280,7 @@ namespace _D200
 
                             // rxLen counts bytes still to fetch, not an address, so the skip does
                             // not change how many blocks are requested.
-                            rxLen -= retryNum;
+                            rxLen -= blockSize;
                             parentForm.receiveLen = 0;
                             break;
                         }

@@ -70,7 +70,7 @@ namespace _D200
         {
             byte[] data = new byte[50];
             // 816 bytes are sent as 51 blocks of 16.
-            int i = 0, rxLen = 0x330, retryNum = 16;
+            int i = 0, rxLen = 0x330, blockSize = 16;
 
             Random random = new Random();
             // Next's upper bound is exclusive, so the key is 0 to 254. The same key masks the
@@ -221,22 +221,22 @@ namespace _D200
                             data[0] = 0x57;
                             data[1] = (byte)(i & 0xff);
                             data[2] = (byte)((i >> 8) & 0xff);
-                            data[3] = (byte)retryNum;
-                            parentForm.sp_DataAppend(data, 4, parentForm.programData, i, retryNum);
-                            data[retryNum + 4] = parentForm.getCheckSum(data, 4, retryNum);
+                            data[3] = (byte)blockSize;
+                            parentForm.sp_DataAppend(data, 4, parentForm.programData, i, blockSize);
+                            data[blockSize + 4] = parentForm.getCheckSum(data, 4, blockSize);
 
-                            parentForm.sp_SendData(data, (retryNum + 5));
+                            parentForm.sp_SendData(data, (blockSize + 5));
                             // The bar, i and rxLen advance before the acknowledgement is checked.
                             // A missing acknowledgement resets state and returns, so these values
                             // are never used after a failure.
                             this.progressBar1.Value += this.progressBar1.Step;
-                            i += retryNum;
+                            i += blockSize;
                             // The range from addrPassword up to addrSpecialCode is never written.
                             // The jump needs exact equality, so addrPassword must be a multiple of
                             // 16.
                             if (i == parentForm.addrPassword)
                                 i = parentForm.addrSpecialCode;
-                            rxLen -= retryNum;
+                            rxLen -= blockSize;
                             parentForm.sp_DataReceive(1);
                             if (parentForm.sp_IsEqual(parentForm.receivedData, "A", 0, 1) && parentForm.receiveLen == 1)
                             {
